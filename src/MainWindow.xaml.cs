@@ -16,8 +16,8 @@ namespace CAExpiryInstaller
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// All other paths are derived from this fixed root. The Logs and Reports fields ignore the
-        /// directories set in the config.
+        /// All other paths are derived from this fixed root. The Logs and Reports panel and the SMTP
+        /// credential use the folders and file set in the form, and these fixed paths when blank.
         /// </summary>
         private readonly string Root = @"C:\ProgramData\CAExpiryMonitor";
         private readonly string Tools;
@@ -28,6 +28,10 @@ namespace CAExpiryInstaller
         private readonly string CredFile;
 
         private string PwshPath;
+
+        private string LogsDir => string.IsNullOrWhiteSpace(fLogsDir.Text) ? Logs : fLogsDir.Text.Trim();
+        private string ReportsDir => string.IsNullOrWhiteSpace(fReportsDir.Text) ? Reports : fReportsDir.Text.Trim();
+        private string CredPath => string.IsNullOrWhiteSpace(fCredFile.Text) ? CredFile : fCredFile.Text.Trim();
 
         public MainWindow()
         {
@@ -540,8 +544,7 @@ namespace CAExpiryInstaller
 
         private void btnRefreshLists_Click(object sender, RoutedEventArgs e)
         {
-            var logPath = Path.Combine(Logs, "CAExpiryMonitor.log");
-            // Reads the fixed Logs path, not the directory entered in the form.
+            var logPath = Path.Combine(LogsDir, "CAExpiryMonitor.log");
             string logText = File.Exists(logPath) ? File.ReadAllText(logPath, Encoding.UTF8) : "(no log yet)";
 
             // Controls are looked up by name, and a missing one is skipped.
@@ -552,10 +555,10 @@ namespace CAExpiryInstaller
             if (lstReports != null)
             {
                 lstReports.Items.Clear();
-                if (Directory.Exists(Reports))
+                if (Directory.Exists(ReportsDir))
                 {
                     // Newest reports are listed first, by last write time.
-                    foreach (var f in Directory.GetFiles(Reports).OrderByDescending(File.GetLastWriteTime))
+                    foreach (var f in Directory.GetFiles(ReportsDir).OrderByDescending(File.GetLastWriteTime))
                     {
                         lstReports.Items.Add(Path.GetFileName(f));
                     }
@@ -567,14 +570,14 @@ namespace CAExpiryInstaller
         {
             // Opens the folder in Explorer through the shell. Nothing happens if the folder does
             // not exist.
-            if (Directory.Exists(Logs))
-                Process.Start(new ProcessStartInfo(Logs) { UseShellExecute = true });
+            if (Directory.Exists(LogsDir))
+                Process.Start(new ProcessStartInfo(LogsDir) { UseShellExecute = true });
         }
 
         private void btnOpenReportsDir_Click(object sender, RoutedEventArgs e)
         {
-            if (Directory.Exists(Reports))
-                Process.Start(new ProcessStartInfo(Reports) { UseShellExecute = true });
+            if (Directory.Exists(ReportsDir))
+                Process.Start(new ProcessStartInfo(ReportsDir) { UseShellExecute = true });
         }
 
         // SMTP cred
@@ -591,10 +594,9 @@ namespace CAExpiryInstaller
 
                 // User and password sit inside PowerShell single-quoted literals, so Esc doubles
                 // each quote. For example, O'Neil becomes 'O''Neil'. The credential is then
-                // exported with Export-Clixml to the fixed CredFile path, not to the path in the
-                // form.
+                // exported with Export-Clixml to the credential file set in the form.
                 string credCommand = $"$u='{Esc(user)}';$p=ConvertTo-SecureString '{Esc(pass)}' -AsPlainText -Force;" +
-                                     $"$c=New-Object System.Management.Automation.PSCredential($u,$p);$c|Export-Clixml -Path '{CredFile.Replace("\\", "\\\\")}'";
+                                     $"$c=New-Object System.Management.Automation.PSCredential($u,$p);$c|Export-Clixml -Path '{CredPath.Replace("\\", "\\\\")}'";
                 // pwsh -EncodedCommand takes Base64 of UTF-16LE text, which is what
                 // Encoding.Unicode produces. This lets the script carry quotes and semicolons
                 // without any command-line quoting.
