@@ -115,11 +115,11 @@ function Invoke-Pass($Settings) {
 
     $findings = if ($Settings.Query.PreferPSPKI -and (Import-PSPKI)) {
         Write-Log 'Querying the CA through PSPKI.'
-        @(Get-FindingsPSPKI $Settings $now $until)
+        Get-FindingsPSPKI $Settings $now $until
     }
     else {
         Write-Log 'Querying the CA through certutil.'
-        @(Get-FindingsCertutil $Settings $now $until)
+        Get-FindingsCertutil $Settings $now $until
     }
     $findings = @($findings | Sort-Object NotAfter)
     Write-Log "$($findings.Count) certificate(s) found."

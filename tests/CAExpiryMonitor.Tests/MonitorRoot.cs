@@ -123,8 +123,7 @@ namespace CAExpiryMonitor.Tests
 
         public string[] Mails()
         {
-            string received = Path.Combine(MailDir, "new");
-            return Directory.Exists(received) ? Directory.GetFiles(received).Select(File.ReadAllText).ToArray() : Array.Empty<string>();
+            return Directory.GetFiles(Path.Combine(MailDir, "new")).Select(File.ReadAllText).ToArray();
         }
 
         public void Dispose()
