@@ -159,7 +159,8 @@ function Get-NextRun($Run, [datetime]$Now, [datetime]$Started) {
         'Monthly' {
             # Day is a number or its text; a month shorter than Day runs on its last day.
             $day = [int]"$($Run.Monthly.Day)"
-            foreach ($month in $Now.Date.AddDays(1 - $Now.Day), $Now.Date.AddDays(1 - $Now.Day).AddMonths(1)) {
+            $first = $Now.Date.AddDays(1 - $Now.Day)
+            foreach ($month in $first, $first.AddMonths(1)) {
                 $next = $month.AddDays([math]::Min($day, [datetime]::DaysInMonth($month.Year, $month.Month)) - 1) + [timespan]$Run.Monthly.Time
                 if ($next -gt $Now) { return $next }
             }
