@@ -76,7 +76,7 @@ namespace CAExpiryInstaller
                     UseShellExecute = false,
                     CreateNoWindow = true
                 };
-                var p = new Process { StartInfo = psi };
+                using var p = new Process { StartInfo = psi };
                 p.Start();
                 // The whole output is read before WaitForExit. Waiting first could block if the
                 // child fills the pipe buffer.
@@ -126,9 +126,10 @@ namespace CAExpiryInstaller
 
         /// <summary>
         /// Never throws to the caller. Start failures or exceptions show a message box and return
-        /// -1, so -1 can mean either a launch failure or a real exit code of -1.
+        /// -1, so -1 can mean either a launch failure or a real exit code of -1. Input, when given,
+        /// is written to the child's stdin as one UTF-8 line, so it stays off the command line.
         /// </summary>
-        private async Task<int> RunProcessAsync(string exe, string args)
+        private async Task<int> RunProcessAsync(string exe, string args, string input = null)
         {
             try
             {
@@ -139,11 +140,13 @@ namespace CAExpiryInstaller
                     Arguments = args,
                     UseShellExecute = false,
                     CreateNoWindow = true,
-                    WindowStyle = ProcessWindowStyle.Hidden
+                    WindowStyle = ProcessWindowStyle.Hidden,
+                    RedirectStandardInput = input != null,
+                    StandardInputEncoding = input != null ? new UTF8Encoding(false) : null
                 };
                 // EnableRaisingEvents must be true for Exited to fire. Without it the awaited task
                 // would never complete.
-                var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
+                using var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
 
                 // The handler is attached before Start, so a process that exits immediately still
                 // completes the task. If reading ExitCode throws, the result becomes -1.
@@ -157,6 +160,11 @@ namespace CAExpiryInstaller
                 // fires, so the method returns here instead of awaiting.
                 if (!p.Start())
                     return -1;
+                if (input != null)
+                {
+                    p.StandardInput.WriteLine(input);
+                    p.StandardInput.Close();
+                }
 
                 // Resumes on the UI thread, because every caller updates WPF controls after the
                 // await.
@@ -589,13 +597,17 @@ namespace CAExpiryInstaller
                 string user = Interaction.InputBox("SMTP Username:", "SMTP Credential", "");
                 string pass = Interaction.InputBox("SMTP Password:", "SMTP Credential", "");
                 // Both prompts are shown before this check. A cancelled or blank username ends the
-                // handler before anything is run. An empty password is still accepted.
+                // handler before anything is run. An empty password is passed on, and PowerShell
+                // refuses it as an error.
                 if (string.IsNullOrEmpty(user)) return;
 
-                // User and password sit inside PowerShell single-quoted literals, so Esc doubles
-                // each quote. For example, O'Neil becomes 'O''Neil'. The credential is then
-                // exported with Export-Clixml to the credential file set in the form.
-                string credCommand = $"$u='{Esc(user)}';$p=ConvertTo-SecureString '{Esc(pass)}' -AsPlainText -Force;" +
+                // The user sits inside a PowerShell single-quoted literal, so Esc doubles each
+                // quote. For example, O'Neil becomes 'O''Neil'. The password is read from stdin as
+                // UTF-8, so it never appears on the command line. The credential is then exported
+                // with Export-Clixml to the credential file set in the form. Any error stops the
+                // script with a nonzero exit code.
+                string credCommand = $"$ErrorActionPreference='Stop';$u='{Esc(user)}';" +
+                                     "$p=ConvertTo-SecureString ([IO.StreamReader]::new([Console]::OpenStandardInput()).ReadLine()) -AsPlainText -Force;" +
                                      $"$c=New-Object System.Management.Automation.PSCredential($u,$p);$c|Export-Clixml -Path '{CredPath.Replace("\\", "\\\\")}'";
                 // pwsh -EncodedCommand takes Base64 of UTF-16LE text, which is what
                 // Encoding.Unicode produces. This lets the script carry quotes and semicolons
@@ -606,7 +618,13 @@ namespace CAExpiryInstaller
                 pbRun.Visibility = Visibility.Visible;
                 txtSvcOut.Text = "Creating SMTP credential…";
 
-                var code = await RunProcessAsync(PwshPath, $"-NoLogo -NoProfile -WindowStyle Hidden -EncodedCommand {encodedCommand}");
+                var code = await RunProcessAsync(PwshPath, $"-NoLogo -NoProfile -WindowStyle Hidden -EncodedCommand {encodedCommand}", pass);
+                if (code != 0)
+                {
+                    txtSvcOut.Text = $"SMTP credential not created. (code {code})";
+                    MessageBox.Show("SMTP credential not created.", "CAExpiryMonitor", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
 
                 txtSvcOut.Text = $"SMTP credential created. (code {code})";
                 MessageBox.Show("SMTP credential created.", "CAExpiryMonitor");
