@@ -290,7 +290,7 @@ namespace CAExpiryInstaller
                 var c1 = await RunProcessAsync(Nssm, $"install CAExpiryMonitor \"{PwshPath}\" {svcArgs}");
                 var c2 = await RunProcessAsync(Nssm, $"set CAExpiryMonitor AppDirectory \"{Path.Combine(Root, "PowerShell")}\"");
                 // SERVICE_AUTO_START makes the service start at boot.
-                var c3 = await RunProcessAsync(Nssm, $"set CAExpiryMonitor Start SERVICE_AUTO_START");
+                var c3 = await RunProcessAsync(Nssm, "set CAExpiryMonitor Start SERVICE_AUTO_START");
                 var c4 = await RunProcessAsync(Nssm, $"set CAExpiryMonitor AppStdout \"{Path.Combine(Logs, "service.out.log")}\"");
                 var c5 = await RunProcessAsync(Nssm, $"set CAExpiryMonitor AppStderr \"{Path.Combine(Logs, "service.err.log")}\"");
                 // Restart starts the service, so the settings applied above take effect.
@@ -454,7 +454,7 @@ namespace CAExpiryInstaller
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"Error loading config: " + ex.Message);
+                MessageBox.Show("Error loading config: " + ex.Message);
             }
         }
 
