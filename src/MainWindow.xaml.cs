@@ -422,8 +422,8 @@ namespace CAExpiryInstaller
 
                 // fill widgets
                 fCAName.Text = root["CAName"]?.GetValue<string>() ?? "";
-                fReportsDir.Text = root["Output"]?["ReportsDir"]?.GetValue<string>() ?? Path.Combine(Root, "Reports");
-                fLogsDir.Text = root["Output"]?["LogsDir"]?.GetValue<string>() ?? Path.Combine(Root, "Logs");
+                fReportsDir.Text = root["Output"]?["ReportsDir"]?.GetValue<string>() ?? Reports;
+                fLogsDir.Text = root["Output"]?["LogsDir"]?.GetValue<string>() ?? Logs;
                 fMailFrom.Text = root["Mail"]?["From"]?.GetValue<string>() ?? "";
                 // The To array is shown comma-joined. Saving splits on commas, so the round trip
                 // preserves the list.
@@ -434,7 +434,7 @@ namespace CAExpiryInstaller
                 fSmtpPort.Text = (root["Mail"]?["SmtpPort"]?.GetValue<int>() ?? 25).ToString();
                 fUseSsl.IsChecked = root["Mail"]?["UseSsl"]?.GetValue<bool>() ?? true;
                 fUseCredFile.IsChecked = root["Mail"]?["UseCredentialFile"]?.GetValue<bool>() ?? true;
-                fCredFile.Text = root["Mail"]?["CredentialFile"]?.GetValue<string>() ?? Path.Combine(Root, "secrets", "smtp.cred");
+                fCredFile.Text = root["Mail"]?["CredentialFile"]?.GetValue<string>() ?? CredFile;
                 fDays.Text = (root["Days"]?.GetValue<int>() ?? 40).ToString();
                 fKeepDays.Text = (root["Output"]?["KeepDays"]?.GetValue<int>() ?? 120).ToString();
                 fPreferPSPKI.IsChecked = root["Query"]?["PreferPSPKI"]?.GetValue<bool>() ?? true;
@@ -491,8 +491,8 @@ namespace CAExpiryInstaller
                 root["Run"] = run;
 
                 var output = new JsonObject();
-                output["ReportsDir"] = string.IsNullOrWhiteSpace(fReportsDir.Text) ? Path.Combine(Root, "Reports") : fReportsDir.Text.Trim();
-                output["LogsDir"] = string.IsNullOrWhiteSpace(fLogsDir.Text) ? Path.Combine(Root, "Logs") : fLogsDir.Text.Trim();
+                output["ReportsDir"] = string.IsNullOrWhiteSpace(fReportsDir.Text) ? Reports : fReportsDir.Text.Trim();
+                output["LogsDir"] = string.IsNullOrWhiteSpace(fLogsDir.Text) ? Logs : fLogsDir.Text.Trim();
                 output["KeepDays"] = int.TryParse(fKeepDays.Text, out int keep) ? keep : 120;
                 root["Output"] = output;
 
@@ -508,7 +508,7 @@ namespace CAExpiryInstaller
                 // the file held before.
                 mail["SendOnlyIfFindings"] = false;
                 mail["UseCredentialFile"] = fUseCredFile.IsChecked ?? true;
-                mail["CredentialFile"] = string.IsNullOrWhiteSpace(fCredFile.Text) ? Path.Combine(Root, "secrets", "smtp.cred") : fCredFile.Text.Trim();
+                mail["CredentialFile"] = string.IsNullOrWhiteSpace(fCredFile.Text) ? CredFile : fCredFile.Text.Trim();
                 mail["User"] = "";
                 mail["Pass"] = "";
                 root["Mail"] = mail;
