@@ -555,21 +555,15 @@ namespace CAExpiryInstaller
             var logPath = Path.Combine(LogsDir, "CAExpiryMonitor.log");
             string logText = File.Exists(logPath) ? File.ReadAllText(logPath, Encoding.UTF8) : "(no log yet)";
 
-            // Controls are looked up by name, and a missing one is skipped.
-            var txtLog = FindName("txtLog") as TextBox;
-            if (txtLog != null) txtLog.Text = logText;
+            txtLog.Text = logText;
 
-            var lstReports = FindName("lstReports") as ListBox;
-            if (lstReports != null)
+            lstReports.Items.Clear();
+            if (Directory.Exists(ReportsDir))
             {
-                lstReports.Items.Clear();
-                if (Directory.Exists(ReportsDir))
+                // Newest reports are listed first, by last write time.
+                foreach (var f in Directory.GetFiles(ReportsDir).OrderByDescending(File.GetLastWriteTime))
                 {
-                    // Newest reports are listed first, by last write time.
-                    foreach (var f in Directory.GetFiles(ReportsDir).OrderByDescending(File.GetLastWriteTime))
-                    {
-                        lstReports.Items.Add(Path.GetFileName(f));
-                    }
+                    lstReports.Items.Add(Path.GetFileName(f));
                 }
             }
         }
