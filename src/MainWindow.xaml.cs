@@ -491,8 +491,8 @@ namespace CAExpiryInstaller
                 root["Run"] = run;
 
                 var output = new JsonObject();
-                output["ReportsDir"] = string.IsNullOrWhiteSpace(fReportsDir.Text) ? Reports : fReportsDir.Text.Trim();
-                output["LogsDir"] = string.IsNullOrWhiteSpace(fLogsDir.Text) ? Logs : fLogsDir.Text.Trim();
+                output["ReportsDir"] = ReportsDir;
+                output["LogsDir"] = LogsDir;
                 output["KeepDays"] = int.TryParse(fKeepDays.Text, out int keep) ? keep : 120;
                 root["Output"] = output;
 
@@ -508,7 +508,7 @@ namespace CAExpiryInstaller
                 // the file held before.
                 mail["SendOnlyIfFindings"] = false;
                 mail["UseCredentialFile"] = fUseCredFile.IsChecked ?? true;
-                mail["CredentialFile"] = string.IsNullOrWhiteSpace(fCredFile.Text) ? CredFile : fCredFile.Text.Trim();
+                mail["CredentialFile"] = CredPath;
                 mail["User"] = "";
                 mail["Pass"] = "";
                 root["Mail"] = mail;
